@@ -1380,6 +1380,7 @@ namespace MellaNo
 
                     try
                     {
+                        Directory.CreateDirectory(szDirRoaming + "DatasetFormat");
                         XmlTextWriter XMLWrite = new XmlTextWriter(szDirRoaming + "DatasetFormat\\settings.xml", System.Text.Encoding.UTF8);
 
                         XMLWrite.WriteStartDocument(true);
