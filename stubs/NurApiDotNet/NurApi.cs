@@ -49,7 +49,6 @@ namespace NurApiDotNet
 
 		public struct ReaderInfo
 		{
-			public string name;
 			public int numGpio;
 			internal string version;
 
@@ -81,7 +80,6 @@ namespace NurApiDotNet
 
 		public struct GpioStatus
 		{
-			public bool enabled;
 			public int type;
 			public bool state;
 		}
@@ -194,7 +192,7 @@ namespace NurApiDotNet
 		public ReaderInfo GetReaderInfo()
 		{
 			CheckConnected();
-			return new ReaderInfo { name = "Simulated reader", numGpio = field.gpio.Count, version = field.version };
+			return new ReaderInfo { numGpio = field.gpio.Count, version = field.version };
 		}
 
 		public DeviceCapabilites GetDeviceCaps()
@@ -292,7 +290,7 @@ namespace NurApiDotNet
 			CheckConnected();
 			if (gpio < 0 || gpio >= field.gpio.Count)
 				throw new NurApiException(ERROR_INVALID_PARAMETER, "Invalid GPIO");
-			return new GpioStatus { enabled = true, type = gpio < field.inputs ? GPIO_TYPE_INPUT : GPIO_TYPE_OUTPUT, state = field.gpio[gpio] };
+			return new GpioStatus { type = gpio < field.inputs ? GPIO_TYPE_INPUT : GPIO_TYPE_OUTPUT, state = field.gpio[gpio] };
 		}
 
 		public void SetGPIOStatus(int gpio, bool state)
