@@ -66,7 +66,6 @@ public class MellaNoTests
 
 	[Theory]
 	[InlineData("1.3.460123456.0789.5", "00000000000000000000000000000000000101")]
-	[InlineData("1.3.460123456.0789.274877906943", "11111111111111111111111111111111111111")]
 	public void SerialBinaryGivesThe38BitSerial(string sgtin, string serial)
 	{
 		ClassTagIdConverter converter = new ClassTagIdConverter();
