@@ -97,7 +97,8 @@ namespace MellaNo {
 			try {
 				DataSet dataSet = new DataSet();
 				dataSet.ReadXml(sFileName);
-				this.dtChipDictionary = dataSet.Tables["CHIP"];
+				// A file with no CHIP element gives an empty table, as a read failure does.
+				this.dtChipDictionary = dataSet.Tables["CHIP"] ?? InitDictionary("Dictionary");
 			} catch (Exception ex) {
 				// On any read failure the lookup table becomes an empty table with the same
 				// columns, so later EPCbyTIDChip calls match no row and return "".
