@@ -33,7 +33,7 @@ namespace MellaNo
 
 		private void button1_Click(object sender, RoutedEventArgs e)
 		{
-			sGLN = textBox1.Text;
+			sGLN = textBox1.Text.Trim();
 			// A rejected GLN clears sGLN even if the user then cancels.
 			if (sGLN.Trim().Length != 13) {
 				sGLN = "";
@@ -41,8 +41,8 @@ namespace MellaNo
 				return;
 			}
 			try {
-				// The GLN must parse as a decimal Int64.
-				Convert.ToInt64(sGLN);
+				// The GLN must be decimal digits alone, with no sign.
+				Int64.Parse(sGLN, System.Globalization.NumberStyles.None);
 			} catch (Exception f) {
 				sGLN = "";
 				MessageBoxEx.Show(this, "gln должен быть представлен десятичным числом", "Ошибка формата");
