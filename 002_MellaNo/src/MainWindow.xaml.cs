@@ -297,7 +297,7 @@ namespace MellaNo
                 Int64 intCheckParse;
                 try
                 {
-                    intCheckParse = Convert.ToInt64(strCompanyX);
+                    intCheckParse = Int64.Parse(strCompanyX, System.Globalization.NumberStyles.None);
                     sTaskGTIN = textBox3.Text;
                 }
                 catch (Exception)
