@@ -326,6 +326,7 @@ namespace MellaNo
                 }
                 catch (Exception i)
                 {
+                    return false;
                 }
             }
             return true;
