@@ -1410,6 +1410,7 @@ namespace MellaNo
                     }
                     catch (Exception ex)
                     { 
+                        MessageBoxEx.Show(this, "Ошибка работы с файлом. Настройки не сохранены.", "Ошибка файла");
                     }
                 }
         }
