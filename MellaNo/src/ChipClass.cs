@@ -20,7 +20,7 @@ namespace MellaNo {
 		private DataTable InitDictionary(string NameTable)
 		{
 			DataTable table = new DataTable(NameTable);
-			string[,] strArray = new string[12, 3]
+			string[,] columns = new string[12, 3]
 			{
 			  {
 				"ID",
@@ -84,13 +84,13 @@ namespace MellaNo {
 			  }
 			};
 			// Length counts all 36 cells of the 2-D array, so dividing by 3 gives the 12 rows.
-			for (int index = 0; index < strArray.Length / 3; ++index)
-				table.Columns.Add(this.InitColumn(strArray[index, 0], strArray[index, 1], strArray[index, 2]));
+			for (int index = 0; index < columns.Length / 3; ++index)
+				table.Columns.Add(this.InitColumn(columns[index, 0], columns[index, 1], columns[index, 2]));
 			return table;
 		}
-		private DataColumn InitColumn(string CN, string C, string DT)
+		private DataColumn InitColumn(string columnName, string caption, string dataType)
 		{
-			return new DataColumn() { ColumnName = CN, Caption = C, DataType = Type.GetType(DT) };
+			return new DataColumn() { ColumnName = columnName, Caption = caption, DataType = Type.GetType(dataType) };
 		}
 		public void LoadDT(string sFileName)
 		{
@@ -108,57 +108,57 @@ namespace MellaNo {
 		}
 		public string EPCbyTIDChip(string sTIDHEX)
 		{
-			string str1 = "";
+			string epc = "";
 			// The TID needs at least 8 characters, and this call sits outside the try below.
-			string str2 = sTIDHEX.Substring(0, 8);
+			string startTid = sTIDHEX.Substring(0, 8);
 			// Single quotes are doubled so the key can sit inside the quoted DataTable filter
 			// expression.
-			DataRow[] dataRowArray = this.dtChipDictionary.Select("START_TID = '" + str2.Replace("'", "''") + "'");
-			if (dataRowArray.Length == 0)
+			DataRow[] chips = this.dtChipDictionary.Select("START_TID = '" + startTid.Replace("'", "''") + "'");
+			if (chips.Length == 0)
 				return "";
-			if (dataRowArray.Length > 1)
+			if (chips.Length > 1)
 				MessageBox.Show("В словаре присутствует более 1 описания метки.\nПроверьте словарь. Выбрано первое в списке описание.");
 			// The header bits are prepended only when USE_HEADER is true; otherwise the result is
 			// built from rule bits alone.
-			string str3 = !Convert.ToBoolean((object)dataRowArray[0]["USE_HEADER"]) ? "" : Convert.ToString((object)dataRowArray[0]["HEADER"]);
+			string header = !Convert.ToBoolean(chips[0]["USE_HEADER"]) ? "" : Convert.ToString(chips[0]["HEADER"]);
 			// A non-hex character makes this "false", so the rule's substrings fail inside the try
 			// and the method returns "".
-			string hex = this.TIDtoBinary(sTIDHEX);
+			string binaryTid = this.TIDtoBinary(sTIDHEX);
 			try {
-				string str4 = this.CheckSeries(hex, dataRowArray[0]);
-				string str5 = str3 + this.TIDbyRule(hex, str4);
+				string rule = this.CheckSeries(binaryTid, chips[0]);
+				string serialBits = header + this.TIDbyRule(binaryTid, rule);
 				// Any other bit count gives "", so a 2-bit header needs exactly 36 bits from the
 				// rule.
-				if (str5.Length != 38) {
-					str1 = "";
+				if (serialBits.Length != 38) {
+					epc = "";
 				} else {
-					str1 = Convert.ToInt64(str5, 2).ToString();
+					epc = Convert.ToInt64(serialBits, 2).ToString();
 				}
-			} catch (Exception ex) {
+			} catch (Exception) {
 				return "";
 			}
-			return str1;
+			return epc;
 		}
 		public string TIDtoBinary(string hex)
 		{
-			string str1 = "";
-			char[] chArray = hex.ToCharArray();
-			string str2 = "";
-			for (int index = 0; index < chArray.Length; ++index) {
+			string binary = "";
+			char[] digits = hex.ToCharArray();
+			string bits = "";
+			for (int index = 0; index < digits.Length; ++index) {
 				// Each hex digit yields exactly 4 bits, for example "3" gives "11", padded to
 				// "0011", so "E2" becomes "11100010".
-				str2 = AddZero(this.HexToBinaryValue(chArray[index].ToString()), 4);
-				if (str2 == "false")
+				bits = AddZero(this.HexToBinaryValue(digits[index].ToString()), 4);
+				if (bits == "false")
 					return "false";
-				str1 += str2;
+				binary += bits;
 			}
-			return str1;
+			return binary;
 		}
 		public string HexToBinaryValue(string sHexString)
 		{
 			try {
 				return Convert.ToString(Convert.ToInt64(sHexString, 16), 2);
-			} catch (Exception ex) {
+			} catch (Exception) {
 				return "false";
 			}
 		}
@@ -170,22 +170,18 @@ namespace MellaNo {
 		}
 		public string TIDbyRule(string sBinaryTID, string sRule)
 		{
-			string index1 = sBinaryTID;
-			string str = "";
-			string str1 = sRule;
-			char[] chArray1 = str1.ToCharArray();
-			char[] chArray2 = sBinaryTID.ToCharArray();
+			string result = "";
 			// The rule is ";"-separated "start end" pairs of inclusive bit indexes; "0 3;8 11" on
 			// "1010000011110000" gives "1010" + "1111".
-			string[] strArray = str1.Split(';');
-			for (int index2 = 0; index2 < strArray.Length; ++index2) {
+			string[] ranges = sRule.Split(';');
+			for (int index = 0; index < ranges.Length; ++index) {
 				// Empty segments, such as after a trailing ";", are skipped.
-				if (strArray[index2].Length != 0) {
-					string[] separator = strArray[index2].Split(' ');
-					str += index1.Substring(Convert.ToInt32(separator[0]), Convert.ToInt32(separator[1]) - Convert.ToInt32(separator[0]) + 1);
+				if (ranges[index].Length != 0) {
+					string[] bounds = ranges[index].Split(' ');
+					result += sBinaryTID.Substring(Convert.ToInt32(bounds[0]), Convert.ToInt32(bounds[1]) - Convert.ToInt32(bounds[0]) + 1);
 				}
 			}
-			return str;
+			return result;
 		}
 		/// <summary>
 		/// SERIES_RANGE lists space-separated bit positions whose bits form a binary number. With
@@ -195,25 +191,25 @@ namespace MellaNo {
 		public string CheckSeries(string binTID, DataRow dtChipInfo)
 		{
 			try {
-				string str1 = "";
-				string str2 = Convert.ToString((object)dtChipInfo["SERIES_RANGE"]);
+				string seriesBits = "";
+				string seriesRange = Convert.ToString(dtChipInfo["SERIES_RANGE"]);
 				// Without both series fields, the plain MASK is the rule.
-				if (str2 == "" || Convert.ToString((object)dtChipInfo["SERIES_NUMBER"]) == "")
-					return Convert.ToString((object)dtChipInfo["MASK"]);
-				string[] strArray1 = str2.Split(' ');
-				for (int index = 0; index < strArray1.Length; ++index) {
-					if (strArray1[index] != "")
-						str1 += binTID.Substring(Convert.ToInt32(strArray1[index]), 1);
+				if (seriesRange == "" || Convert.ToString(dtChipInfo["SERIES_NUMBER"]) == "")
+					return Convert.ToString(dtChipInfo["MASK"]);
+				string[] positions = seriesRange.Split(' ');
+				for (int index = 0; index < positions.Length; ++index) {
+					if (positions[index] != "")
+						seriesBits += binTID.Substring(Convert.ToInt32(positions[index]), 1);
 				}
-				string[] strArray2 = Convert.ToString((object)dtChipInfo["SERIES_NUMBER"]).Split(' ');
-				for (int index = 0; index < strArray2.Length; ++index) {
-					if (strArray2[index] != "" && Convert.ToInt32(str1, 2) == Convert.ToInt32(strArray2[index]))
-						return Convert.ToString((object)dtChipInfo["MASK0"]);
+				string[] seriesNumbers = Convert.ToString(dtChipInfo["SERIES_NUMBER"]).Split(' ');
+				for (int index = 0; index < seriesNumbers.Length; ++index) {
+					if (seriesNumbers[index] != "" && Convert.ToInt32(seriesBits, 2) == Convert.ToInt32(seriesNumbers[index]))
+						return Convert.ToString(dtChipInfo["MASK0"]);
 				}
-				return Convert.ToString((object)dtChipInfo["MASK"]);
-			} catch (Exception ex) {
+				return Convert.ToString(dtChipInfo["MASK"]);
+			} catch (Exception) {
 				// Any parse or index error falls back to MASK instead of failing the lookup.
-				return Convert.ToString((object)dtChipInfo["MASK"]);
+				return Convert.ToString(dtChipInfo["MASK"]);
 			}
 		}
 	}
