@@ -173,7 +173,7 @@ namespace MellaNo
                     textBox2.Background = Brushes.LightGray;
                 }
             }
-            catch (Exception i)
+            catch (Exception)
             {
                 textBox2.Text = "Ошибка подключения к считывателю.";
                 textBox2.Background = System.Windows.Media.Brushes.Firebrick;
@@ -293,11 +293,9 @@ namespace MellaNo
             }
             else
             {
-                string strCompanyX = textBox3.Text;
-                Int64 intCheckParse;
                 try
                 {
-                    intCheckParse = Int64.Parse(strCompanyX, System.Globalization.NumberStyles.None);
+                    Int64.Parse(textBox3.Text, System.Globalization.NumberStyles.None);
                     sTaskGTIN = textBox3.Text;
                 }
                 catch (Exception)
@@ -316,7 +314,7 @@ namespace MellaNo
                 {
                     ComObject.mySOLRETORActiveX.CloseReader();
                 }
-                catch (Exception i)
+                catch (Exception)
                 {
                 }
                 try
@@ -324,7 +322,7 @@ namespace MellaNo
                     ComObject.mySOLRETORActiveX = new IxnelixMv("");
                     return ComObject.mySOLRETORActiveX.OpenReader(3);
                 }
-                catch (Exception i)
+                catch (Exception)
                 {
                     return false;
                 }
@@ -448,7 +446,7 @@ namespace MellaNo
                 {
                     shortTID = ComObject.mySOLRETORActiveX.ReadTagMemory(2, 0, 6);
                 }
-                catch (Exception tm)
+                catch (Exception)
                 {
                     shortTID = "";
                 }
@@ -522,7 +520,7 @@ namespace MellaNo
                         }
                         row["sgtin"] = sSGTIN;
                         row["EPC"] = tidArray[0];
-                        row["EPCsgtin"] = RawSgtinToHexConverter(Convert.ToString(row["sgtin"]).Substring(2, (Convert.ToString(row["sgtin"]).Length - 2)));
+                        row["EPCsgtin"] = RawSgtinToHexConverter(sSGTIN.Substring(2));
                         
                         row["TID"] = tidArray[1];
                         row["STATE"] = "";
@@ -575,7 +573,7 @@ namespace MellaNo
                 {
                     shortTID = ComObject.mySOLRETORActiveX.ReadTagMemory(2, 0, 6);
                 }
-                catch (Exception tm)
+                catch (Exception)
                 {
                     shortTID = "";
                 }
@@ -742,7 +740,7 @@ namespace MellaNo
                         DataRow[] DR = ccChipDictionary.dtChipDictionary.Select("START_TID = '" + sGS1TID + "'");//нашли в словаре кусок памяти соответствующий
                         if (DR.Length != 0)
                         {
-                            ReadLength = Convert.ToInt32(DR[0]["LENGTH"]) / 16 < ReadLength ? short.Parse(Convert.ToString(Convert.ToInt32(DR[0]["LENGTH"]) / 16)) : ReadLength;
+                            ReadLength = Convert.ToInt32(DR[0]["LENGTH"]) / 16 < ReadLength ? (short)(Convert.ToInt32(DR[0]["LENGTH"]) / 16) : ReadLength;
                         }
                         else
                         {
@@ -809,13 +807,12 @@ namespace MellaNo
             DataSet ds = new DataSet();
 
             DateTime dt = DateTime.Now;
-            string curDir = dt.GetDateTimeFormats('s')[0];
-            string filename = "Result_" + curDir.Replace("-", "").Replace("T", "").Replace(":", "");
+            string timestamp = dt.GetDateTimeFormats('s')[0];
+            string filename = "Result_" + timestamp.Replace("-", "").Replace("T", "").Replace(":", "");
             Microsoft.Win32.SaveFileDialog dlg = new Microsoft.Win32.SaveFileDialog();
             dlg.DefaultExt = ".xml";
             dlg.Filter = "DataDocuments (.xml)|*.xml";
             dlg.InitialDirectory = Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
-            DateTime regDate = DateTime.Now;
             dlg.FileName = filename;
             Nullable<bool> result = dlg.ShowDialog();
 
@@ -837,12 +834,12 @@ namespace MellaNo
                     try
                     {
 
-                        String comnS = "unify_common_signs";
+                        String signsTable = "unify_common_signs";
                         if (!Bxml)
-                            comnS = "unify_self_signs";
+                            signsTable = "unify_self_signs";
 
-                        ds.Tables[comnS].Rows[0]["sender_gln"] = sGLN;
-                        ds.Tables[comnS].Rows[0]["unify_date"] = System.DateTime.Now.ToString("s") + "Z";
+                        ds.Tables[signsTable].Rows[0]["sender_gln"] = sGLN;
+                        ds.Tables[signsTable].Rows[0]["unify_date"] = System.DateTime.Now.ToString("s") + "Z";
 
                         ds.Tables["union"].Clear();
                         ds.Tables["by_gtin"].Clear();
@@ -868,9 +865,6 @@ namespace MellaNo
                                 row["gs1_sgtin"] = dtTaskList.Rows[i]["sgtin"];
                                 row["TID"] = dtTaskList.Rows[i]["TID"];
                                 row["EPC"] = dtTaskList.Rows[i]["EPC"];
-                                string sGG = Convert.ToString(dtTaskList.Rows[i]["gtin"]);
-                                string sCompany = sGG.Substring(0, 9);
-                                string sItem = sGG.Substring(9, 4);
                                 row["by_gtin_Id"] = ds.Tables["by_gtin"].Select("sign_gtin ='" + Convert.ToString(dtTaskList.Rows[i]["gtin"]) + "'")[0]["by_gtin_Id"];
                                 ds.Tables["union"].Rows.Add(row);
                             }
@@ -894,7 +888,6 @@ namespace MellaNo
                         XmlNodeList nodes = mainNodes[1].ChildNodes;
                         XmlNodeList nodesChoice = nodes[0].ChildNodes;
                         XmlNodeList nodesChoice0 = nodesChoice[2].ChildNodes;
-                        int count = nodesChoice0.Count;
                         for (int i = 0; i < nodesChoice0.Count; i++)
                         {
                             XmlNodeList nodesUnifie = nodesChoice0[i].ChildNodes;//перебираем unifies
@@ -923,7 +916,7 @@ namespace MellaNo
                         TextState("Ошибка работы с файлом.", Brushes.Firebrick);
                     }
                 }
-                catch (Exception i)
+                catch (Exception)
                 {
                     MessageBoxEx.Show(this, "Ошибка работы с файлом. Результаты не сохранены.", "Ошибка файла");
                     TextState("Ошибка работы с файлом.", Brushes.Firebrick);
@@ -964,7 +957,7 @@ namespace MellaNo
             int DecAccum = Convert.ToInt32(decValue);
             for (int i = bytes.Length - 1; i > -1; i--)
             {
-                bytes[i] = Convert.ToChar((Convert.ToInt32(Convert.ToDouble(DecAccum) % 2) + 48));
+                bytes[i] = (char)(DecAccum % 2 + '0');
                 DecAccum = DecAccum / 2;
             }
             string BinaryStr = "";
@@ -1195,7 +1188,6 @@ namespace MellaNo
         private string TIDToSGTINConverter(string sTID, string[] sGTIN, int iPartition)
         {
             string result = "";
-            int[] interpartition = TranslatePartition(iPartition);
             result = "1" + "." + iPartition + "." + sGTIN[0] + "." + sGTIN[1];
             string sEPC = ccChipDictionary.EPCbyTIDChip(sTID);
             result += "." + sEPC;
