@@ -23,8 +23,8 @@ namespace MellaNo
 
         public string GetDecSerial() // Возвращает десятичную часть серийного номера типа "0000401785"
         {
-            UInt64 desimal = Convert.ToUInt64(sgtinParsed.SerialNumber, 2);
-            string result = AddZero(string.Format("{0:D2}", desimal), 10);
+            UInt64 serial = Convert.ToUInt64(sgtinParsed.SerialNumber, 2);
+            string result = AddZero(string.Format("{0:D2}", serial), 10);
             return result;
         }
 
@@ -117,18 +117,18 @@ namespace MellaNo
                 sHeaderBin = sHeaderBin.Insert(12, ".");
                 sHeaderBin = sHeaderBin.Insert(16, ".");
 
-                string s3 = sHeaderBin.Substring(13, 3); // PartitionValue
+                string partitionValue = sHeaderBin.Substring(13, 3);
 
                 int compPref_len = 0;
                 int indDigit_len = 0;
 
-                if (s3 == "000") { compPref_len = 40; indDigit_len = 4; }
-                if (s3 == "001") { compPref_len = 37; indDigit_len = 7; }
-                if (s3 == "010") { compPref_len = 34; indDigit_len = 10; }
-                if (s3 == "011") { compPref_len = 30; indDigit_len = 14; }
-                if (s3 == "100") { compPref_len = 27; indDigit_len = 17; }
-                if (s3 == "101") { compPref_len = 24; indDigit_len = 20; }
-                if (s3 == "110") { compPref_len = 20; indDigit_len = 24; }
+                if (partitionValue == "000") { compPref_len = 40; indDigit_len = 4; }
+                if (partitionValue == "001") { compPref_len = 37; indDigit_len = 7; }
+                if (partitionValue == "010") { compPref_len = 34; indDigit_len = 10; }
+                if (partitionValue == "011") { compPref_len = 30; indDigit_len = 14; }
+                if (partitionValue == "100") { compPref_len = 27; indDigit_len = 17; }
+                if (partitionValue == "101") { compPref_len = 24; indDigit_len = 20; }
+                if (partitionValue == "110") { compPref_len = 20; indDigit_len = 24; }
 
                 if (compPref_len != 0)
                 {
@@ -204,9 +204,9 @@ namespace MellaNo
         public static string HexToBinary(string hexValue) // перевод числа в hex формате в битовую строку
         {
             ulong dec = ulong.Parse(hexValue, System.Globalization.NumberStyles.HexNumber);
-            byte[] decD = BitConverter.GetBytes(dec);
+            byte[] bytes = BitConverter.GetBytes(dec);
             string res = string.Empty;
-            foreach (byte b in decD)
+            foreach (byte b in bytes)
             {
                 res = Convert.ToString(b, 2);
                 break;
@@ -233,8 +233,8 @@ namespace MellaNo
         {
             StringBuilder result = new StringBuilder(binary.Length / 8 + 1);
 
-            int mod4Len = binary.Length % 8;
-            if (mod4Len != 0)
+            int mod8Len = binary.Length % 8;
+            if (mod8Len != 0)
             {
                 // pad to length multiple of 8
                 binary = binary.PadLeft(((binary.Length / 8) + 1) * 8, '0');

@@ -35,7 +35,7 @@ namespace MellaNo
 		{
 			sGLN = textBox1.Text.Trim();
 			// A rejected GLN clears sGLN even if the user then cancels.
-			if (sGLN.Trim().Length != 13) {
+			if (sGLN.Length != 13) {
 				sGLN = "";
 				MessageBoxEx.Show(this, "gln должен содержать 13 символов", "Ошибка формата");
 				return;
@@ -43,7 +43,7 @@ namespace MellaNo
 			try {
 				// The GLN must be decimal digits alone, with no sign.
 				Int64.Parse(sGLN, System.Globalization.NumberStyles.None);
-			} catch (Exception f) {
+			} catch (Exception) {
 				sGLN = "";
 				MessageBoxEx.Show(this, "gln должен быть представлен десятичным числом", "Ошибка формата");
 				return;
@@ -52,7 +52,7 @@ namespace MellaNo
 				// The interval is checked before any field is assigned, so a failure leaves the
 				// checkbox fields and iInterval unchanged.
 				Convert.ToInt32(textBox2.Text);
-			} catch (Exception f) {
+			} catch (Exception) {
 				MessageBoxEx.Show(this, "интервал записи должен быть десятичным числом", "Ошибка формата");
 				return;
 			}

@@ -113,8 +113,8 @@ namespace MellaNo
 
         public   string IncrementSerial()
         {
-            string strBin = BinToDec(hidden_SerialNumber);
-            Int64 d = Convert.ToInt64(strBin);
+            string strDec = BinToDec(hidden_SerialNumber);
+            Int64 d = Convert.ToInt64(strDec);
             d++;
             BigInteger bigint = new BigInteger(d);
 
